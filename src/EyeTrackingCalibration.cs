@@ -45,7 +45,7 @@ public class EyeTrackingCalibration : MonoBehaviour
     /// <summary>
     /// key up
     /// </summary>
-    bool keyUp;
+    bool keyUp = true;
 
     // Start is called before the first frame update
     void Start()

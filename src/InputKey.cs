@@ -1,0 +1,8 @@
+/// <summary>
+/// controller buttons
+/// </summary>
+public enum InputKey
+{
+    A,
+    B,
+}

@@ -1,0 +1,10 @@
+using System;
+using Tobii.StreamEngine;
+
+/// <summary>
+/// Advanced data of one tracker sample, raised as "TpbiiAdvanceData".
+/// </summary>
+public class TobiiAdvanceDataArgs : EventArgs
+{
+    public tobii_wearable_advanced_data_t data;
+}
