@@ -11,6 +11,18 @@ using UnityEngine.UI;
 
 public static class Example
 {
+    /// <summary>
+    /// the typed lines and the keys or buttons each presses
+    /// </summary>
+    public static readonly Dictionary<string, ButtonControl[]> Keys = new Dictionary<string, ButtonControl[]>
+    {
+        ["enter"] = new[] { Keyboard.current.enterKey },
+        ["escape"] = new[] { Keyboard.current.escapeKey },
+        ["ctrl+q"] = new[] { Keyboard.current.ctrlKey, Keyboard.current.qKey },
+        ["a"] = new[] { Gamepad.current.aButton },
+        ["b"] = new[] { Gamepad.current.bButton },
+    };
+
     static GameObject Object(string name, float x = 0, float y = 0, float z = 0)
     {
         GameObject o = new GameObject(name);
@@ -94,14 +106,6 @@ public static class Example
         {
             ConnectToServer.Port = int.Parse(args[port + 1]);
         }
-        Dictionary<string, ButtonControl[]> keys = new Dictionary<string, ButtonControl[]>
-        {
-            ["enter"] = new[] { Keyboard.current.enterKey },
-            ["escape"] = new[] { Keyboard.current.escapeKey },
-            ["ctrl+q"] = new[] { Keyboard.current.ctrlKey, Keyboard.current.qKey },
-            ["a"] = new[] { Gamepad.current.aButton },
-            ["b"] = new[] { Gamepad.current.bButton },
-        };
         BlockingCollection<string> lines = new BlockingCollection<string>();
         new Thread(() =>
         {
@@ -126,7 +130,7 @@ public static class Example
             }
             else if (lines.TryTake(out string typed))
             {
-                held = keys.GetValueOrDefault(typed, new ButtonControl[0]);
+                held = Keys.GetValueOrDefault(typed, new ButtonControl[0]);
                 Console.WriteLine(held.Length > 0 ? "pressed: " + typed : "unknown input: " + typed + " (enter, escape, ctrl+q, a, b)");
                 Array.ForEach(held, b => b.held = true);
             }
