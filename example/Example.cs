@@ -23,7 +23,7 @@ public static class Example
         ["b"] = new[] { Gamepad.current.bButton },
     };
 
-    static GameObject Object(string name, float x = 0, float y = 0, float z = 0)
+    static GameObject NewObject(string name, float x = 0, float y = 0, float z = 0)
     {
         GameObject o = new GameObject(name);
         o.transform.position = new Vector3(x, y, z);
@@ -38,7 +38,7 @@ public static class Example
         List<GameObject> panels = new List<GameObject>();
         foreach (TobiiManager.Panel panel in Enum.GetValues<TobiiManager.Panel>())
         {
-            panels.Add(Object(panel.ToString()));
+            panels.Add(NewObject(panel.ToString()));
             panels[^1].SetActive(false);
         }
         Sprite normal = new Sprite { name = "normal" }, high = new Sprite { name = "high" };
@@ -47,45 +47,45 @@ public static class Example
         calibration.eyePointList = new Image[3];
         for (int i = 0; i < 3; i++)
         {
-            calibration.eyePointList[i] = Object("target" + i, i * 0.5f - 0.5f, 0, 2).AddComponent<Image>();
+            calibration.eyePointList[i] = NewObject("target" + i, i * 0.5f - 0.5f, 0, 2).AddComponent<Image>();
             calibration.eyePointList[i].sprite = normal;
             calibration.eyePointList[i].gameObject.AddComponent<BoxCollider>().size = new Vector3(0.2f, 0.2f, 0.2f);
         }
-        calibration.leftEye = Object("leftEye").AddComponent<Image>();
-        calibration.rightEye = Object("rightEye").AddComponent<Image>();
+        calibration.leftEye = NewObject("leftEye").AddComponent<Image>();
+        calibration.rightEye = NewObject("rightEye").AddComponent<Image>();
         calibration.NormalSpr = normal;
         calibration.HighSpr = high;
-        calibration.cam = Object("camera").AddComponent<Camera>();
-        calibration.audio = Object("audio").AddComponent<AudioSource>();
-        calibration.text1 = Object("text1");
-        calibration.text2 = Object("text2");
-        calibration.text3 = Object("text3");
-        calibration.text4 = Object("text4");
-        calibration.point = Object("point").AddComponent<Image>();
+        calibration.cam = NewObject("camera").AddComponent<Camera>();
+        calibration.audio = NewObject("audio").AddComponent<AudioSource>();
+        calibration.text1 = NewObject("text1");
+        calibration.text2 = NewObject("text2");
+        calibration.text3 = NewObject("text3");
+        calibration.text4 = NewObject("text4");
+        calibration.point = NewObject("point").AddComponent<Image>();
 
         panels[1].AddComponent<CalibrationInstructions>();
         for (int i = 3; i <= 4; i++)
         {
             AutoregulationAnomaly anomaly = panels[i].AddComponent<AutoregulationAnomaly>();
             anomaly.AutoregulationPage = i == 3 ? Page.one : Page.two;
-            anomaly.LeftImage = Object("leftButton").AddComponent<Image>();
-            anomaly.RightImage = Object("rightButton").AddComponent<Image>();
+            anomaly.LeftImage = NewObject("leftButton").AddComponent<Image>();
+            anomaly.RightImage = NewObject("rightButton").AddComponent<Image>();
             anomaly.NormalSprite = normal;
             anomaly.HighSprite = high;
         }
 
         AutoTuneIPD autoTune = panels[6].AddComponent<AutoTuneIPD>();
-        autoTune.LeftEye = Object("LeftEye");
-        autoTune.RightEye = Object("RightEye");
-        autoTune.LeftLine = Object("LeftLine");
-        autoTune.RightLine = Object("RightLine");
-        autoTune.LeftTriangle = Object("LeftTriangle");
-        autoTune.RightTriangle = Object("RightTriangle");
+        autoTune.LeftEye = NewObject("LeftEye");
+        autoTune.RightEye = NewObject("RightEye");
+        autoTune.LeftLine = NewObject("LeftLine");
+        autoTune.RightLine = NewObject("RightLine");
+        autoTune.LeftTriangle = NewObject("LeftTriangle");
+        autoTune.RightTriangle = NewObject("RightTriangle");
         autoTune.OverList = new List<GameObject>();
-        autoTune.IPDText = Object("IPDText").AddComponent<Text>();
+        autoTune.IPDText = NewObject("IPDText").AddComponent<Text>();
         panels[7].AddComponent<EyeTrackingOver>();
 
-        GameObject manager = Object("TobiiManager");
+        GameObject manager = NewObject("TobiiManager");
         manager.SetActive(false);
         TobiiManager tobii = manager.AddComponent<TobiiManager>();
         tobii.PanelList = panels;
