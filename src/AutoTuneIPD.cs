@@ -110,11 +110,12 @@ public class AutoTuneIPD : MonoBehaviour {
             }
             else
             {
-                // The left eye sits left of 0.4 or the right eye right of 0.6: widen, up to 72 mm.
+                // The left eye sits left of 0.4 or the right eye right of 0.6: widen, up to 72 mm,
+                // once the service's spacing has arrived (ipd is 0 until then).
                 if (x1 < 0.4 || x2 > 0.6)
                 {
                     // timer spaces steps at least 0.1 s apart; Update refills it.
-                    if (ipd < 72 && timer > 0.1)
+                    if (ipd > 0 && ipd < 72 && timer > 0.1)
                     {
                         ipd++;
                         setIpd();

@@ -70,6 +70,10 @@ public class AutoregulationAnomaly : MonoBehaviour
     // Update is called once per frame
     void Update()
     {
+        if (Keyboard.current == null)
+        {
+            return;
+        }
         if (Keyboard.current.enterKey.wasPressedThisFrame)
         {
             TobiiManager.instance.ChangePanel(AutoregulationPage == Page.one ? TobiiManager.Panel.CALIBRATION_INSTRUCTION : TobiiManager.Panel.CALIBRATION);

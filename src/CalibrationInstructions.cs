@@ -31,6 +31,10 @@ public class CalibrationInstructions : MonoBehaviour
     // Update is called once per frame
     void Update()
     {
+        if (Keyboard.current == null)
+        {
+            return;
+        }
         if (Keyboard.current.enterKey.wasPressedThisFrame)
         {
             TobiiManager.instance.ChangePanel(TobiiManager.Panel.PANEL);

@@ -156,6 +156,10 @@ public class EyeTrackingCalibration : MonoBehaviour
     // Update is called once per frame
     void Update()
     {
+        if (Keyboard.current == null)
+        {
+            return;
+        }
         // Ctrl+Q shows or hides the gaze hit marker; keyUp limits it to one toggle per Q press.
         if (Keyboard.current.qKey.isPressed && Keyboard.current.ctrlKey.isPressed && keyUp)
         {

@@ -33,6 +33,10 @@ public class EyeTrackingOver : MonoBehaviour
     // Update is called once per frame
     void Update()
     {
+        if (Keyboard.current == null)
+        {
+            return;
+        }
         if (Keyboard.current.enterKey.wasPressedThisFrame)
         {
             // Enter only acts in app mode 1; unlike the A button, it never quits.

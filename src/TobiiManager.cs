@@ -174,10 +174,13 @@ public class TobiiManager : MonoBehaviour {
                 if(error != tobii_error_t.TOBII_ERROR_NO_ERROR)
                 {
                     PiLog.i(instance, "tobi api failed with error:" + tobiiErrorMessage(error));
-                    TobiiWearableUnsubscribe();
-                    TobiiGazeUnsubscribe();
-                    Interop.tobii_device_destroy(_device);
-                    _device = IntPtr.Zero;
+                    lock (_deviceLock)
+                    {
+                        TobiiWearableUnsubscribe();
+                        TobiiGazeUnsubscribe();
+                        Interop.tobii_device_destroy(_device);
+                        _device = IntPtr.Zero;
+                    }
                     continue;
                 }
             }
@@ -340,7 +343,8 @@ public class TobiiManager : MonoBehaviour {
     /// </summary>
     public bool TobiiCalibrationStart()
     {
-        // The start call runs under _deviceLock; the other calibration calls here do not take it.
+        // The calibration calls run under _deviceLock, so the tracker thread can't free the device
+        // during one.
         tobii_error_t error;
         lock (_deviceLock)
         {
@@ -367,14 +371,18 @@ public class TobiiManager : MonoBehaviour {
     /// </summary>
     public void TobiiCalibrationStop()
     {
-        if (_device == IntPtr.Zero)
+        tobii_error_t error;
+        lock (_deviceLock)
         {
-            return;
-        }
+            if (_device == IntPtr.Zero)
+            {
+                return;
+            }
 
-        PiLog.i(instance, "TobiiCalibrationStop start");
-        tobii_error_t error = Interop.tobii_calibration_stop(_device);
-        PiLog.i(instance, "TobiiCalibrationStop end");
+            PiLog.i(instance, "TobiiCalibrationStop start");
+            error = Interop.tobii_calibration_stop(_device);
+            PiLog.i(instance, "TobiiCalibrationStop end");
+        }
         PiLog.i(instance, "stopError:" + tobiiErrorMessage(error));        
     }
 
@@ -383,16 +391,20 @@ public class TobiiManager : MonoBehaviour {
     /// </summary>
     public void TobiiCalibrationCollectData(Vector3 pos)
     {
-        if(_device == IntPtr.Zero)
+        tobii_error_t error;
+        lock (_deviceLock)
         {
-            return;
-        }
+            if(_device == IntPtr.Zero)
+            {
+                return;
+            }
 
-        PiLog.i(instance, "TobiiCalibrationCollectData start");
-        // Unity units are taken as metres and sent in millimetres at a fixed 2000 mm depth; e.g. x
-        // = 0.1 becomes 100.
-        tobii_error_t error = Interop.tobii_calibration_collect_data_3d(_device, pos.x * 1000, pos.y * 1000, 2000);
-        PiLog.i(instance, "TobiiCalibrationCollectData end");
+            PiLog.i(instance, "TobiiCalibrationCollectData start");
+            // Unity units are taken as metres and sent in millimetres at a fixed 2000 mm depth; e.g. x
+            // = 0.1 becomes 100.
+            error = Interop.tobii_calibration_collect_data_3d(_device, pos.x * 1000, pos.y * 1000, 2000);
+            PiLog.i(instance, "TobiiCalibrationCollectData end");
+        }
         PiLog.i(instance, "collectDataError:" + tobiiErrorMessage(error));
     }
 
@@ -401,13 +413,17 @@ public class TobiiManager : MonoBehaviour {
     /// </summary>
     public bool TobiiCalibrationApply()
     {
-        if (_device == IntPtr.Zero)
+        tobii_error_t error;
+        lock (_deviceLock)
         {
-            return false;
+            if (_device == IntPtr.Zero)
+            {
+                return false;
+            }
+            PiLog.i(instance, "TobiiCalibrationApply start");
+            error = Interop.tobii_calibration_compute_and_apply(_device);
+            PiLog.i(instance, "TobiiCalibrationApply end");
         }
-        PiLog.i(instance, "TobiiCalibrationApply start");
-        var error = Interop.tobii_calibration_compute_and_apply(_device);
-        PiLog.i(instance, "TobiiCalibrationApply end");
         PiLog.i(instance, "applyError:" + tobiiErrorMessage(error));
         return error == tobii_error_t.TOBII_ERROR_NO_ERROR;
     }
@@ -451,9 +467,12 @@ public class TobiiManager : MonoBehaviour {
         if (_writable == tobii_lens_configuration_writable_t.TOBII_LENS_CONFIGURATION_WRITABLE)
         {
             var error = tobii_error_t.TOBII_ERROR_NO_ERROR;
-            if (_device != IntPtr.Zero)
+            lock (_deviceLock)
             {
-                error = Interop.tobii_set_lens_configuration(_device, ref lensConfigurationExtended);
+                if (_device != IntPtr.Zero)
+                {
+                    error = Interop.tobii_set_lens_configuration(_device, ref lensConfigurationExtended);
+                }
             }
             if (error != tobii_error_t.TOBII_ERROR_NO_ERROR)
             {

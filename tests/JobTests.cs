@@ -6,6 +6,7 @@ using System.Reflection;
 using System.Threading;
 using Tobii.StreamEngine;
 using UnityEngine;
+using UnityEngine.InputSystem;
 using Xunit;
 using Panel = TobiiManager.Panel;
 
@@ -21,11 +22,14 @@ public sealed class JobTests : IDisposable
 
     TobiiManager tobii;
 
+    static readonly Keyboard keyboard = Keyboard.current;
+
     /// <summary>
     /// Builds the scene; without a service nothing listens on the port.
     /// </summary>
     void Open(int appType = 1, double ipd = 64, bool withService = true)
     {
+        Keyboard.current = keyboard;
         service = new LocalService(0, appType, ipd);
         service.Start();
         ConnectToServer.Port = service.Port;
@@ -72,13 +76,16 @@ public sealed class JobTests : IDisposable
     }
 
     /// <summary>
-    /// held for one frame and released in the next, as the example does
+    /// held for one frame and released in the next, as the example does; controller buttons are
+    /// pressed with no keyboard attached, as on a standalone headset
     /// </summary>
     static void Press(string line, int frames = 1)
     {
-        Array.ForEach(Example.Keys[line], b => b.held = true);
+        ButtonControl[] buttons = Example.Keys[line];
+        Keyboard.current = line == "a" || line == "b" ? null : keyboard;
+        Array.ForEach(buttons, b => b.held = true);
         Frames(frames);
-        Array.ForEach(Example.Keys[line], b => b.held = false);
+        Array.ForEach(buttons, b => b.held = false);
         Frames(1);
     }
 
@@ -209,6 +216,10 @@ public sealed class JobTests : IDisposable
         tobii.ChangePanel(Panel.AUTO_TUNE_IPD);
         AutoTuneIPD tune = Component<AutoTuneIPD>(Panel.AUTO_TUNE_IPD);
         tobii_wearable_consumer_data_t outward = Guide(0.3f, 0.5f);
+        // an outward sample before the spacing reply has arrived
+        ProtoManager.Instance.RemoveDelegateToDic(ProtoSocket.getIpd);
+        Sample(outward);
+        ProtoManager.Instance.AddDelegateToDic(ProtoSocket.getIpd, tune.ShowIPD);
         Sample(Guide(0.45f, 0.58f));
         Until(() => tune.IPDText.text == start + ".0mm");
         Frames(10);
@@ -222,8 +233,9 @@ public sealed class JobTests : IDisposable
         Frames(10);
         Sample(outward);
         Sample(Guide(0.9f, 0.5f, tobii_validity_t.TOBII_VALIDITY_INVALID));
-        Until(() => requests().Split("\"getIpd\"").Length == 6);
+        Until(() => requests().Split("\"getIpd\"").Length == 7);
         Assert.DoesNotContain("\"ipd\":" + (stepped + 1), requests());
+        Assert.DoesNotContain("\"ipd\":1.0", requests());
         Assert.Equal(stepped, service.Ipd);
         Assert.Equal(-27, tune.LeftEye.transform.position.x, 3);
 

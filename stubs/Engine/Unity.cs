@@ -367,7 +367,10 @@ namespace UnityEngine.InputSystem
 
     public class Keyboard
     {
-        public static readonly Keyboard current = new Keyboard();
+        /// <summary>
+        /// null while no keyboard is attached
+        /// </summary>
+        public static Keyboard current = new Keyboard();
 
         public readonly ButtonControl enterKey = new ButtonControl(), escapeKey = new ButtonControl(), qKey = new ButtonControl(), ctrlKey = new ButtonControl();
     }
