@@ -216,16 +216,22 @@ public sealed class JobTests : IDisposable
         tobii.ChangePanel(Panel.AUTO_TUNE_IPD);
         AutoTuneIPD tune = Component<AutoTuneIPD>(Panel.AUTO_TUNE_IPD);
         tobii_wearable_consumer_data_t outward = Guide(0.3f, 0.5f);
-        // an outward sample before the spacing reply has arrived
-        ProtoManager.Instance.RemoveDelegateToDic(ProtoSocket.getIpd);
+        // replies reach ShowIPD on the socket thread; each sample waits for the ones before it,
+        // and the first reply is held back
+        int replies = 0;
+        bool held = true;
+        ProtoManager.Instance.AddDelegateToDic(ProtoSocket.getIpd, p => { if (!held) { tune.ShowIPD(p); } Interlocked.Increment(ref replies); });
         Sample(outward);
-        ProtoManager.Instance.AddDelegateToDic(ProtoSocket.getIpd, tune.ShowIPD);
+        Until(() => replies == 1);
+        held = false;
         Sample(Guide(0.45f, 0.58f));
-        Until(() => tune.IPDText.text == start + ".0mm");
+        Until(() => replies == 2);
+        Assert.Equal(start + ".0mm", tune.IPDText.text);
         Frames(10);
         Sample(outward);
         Sample(outward);
-        Until(() => tune.IPDText.text == stepped + ".0mm" && service.Ipd == stepped);
+        Until(() => replies == 4 && service.Ipd == stepped);
+        Assert.Equal(stepped + ".0mm", tune.IPDText.text);
         Assert.Equal(-10 - (stepped - 58) * 5, tune.LeftLine.transform.position.x, 3);
         Assert.Equal(-27, tune.LeftEye.transform.position.x, 3);
 
@@ -233,7 +239,7 @@ public sealed class JobTests : IDisposable
         Frames(10);
         Sample(outward);
         Sample(Guide(0.9f, 0.5f, tobii_validity_t.TOBII_VALIDITY_INVALID));
-        Until(() => requests().Split("\"getIpd\"").Length == 7);
+        Until(() => replies == 6);
         Assert.DoesNotContain("\"ipd\":" + (stepped + 1), requests());
         Assert.DoesNotContain("\"ipd\":1.0", requests());
         Assert.Equal(stepped, service.Ipd);
