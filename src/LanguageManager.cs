@@ -32,7 +32,7 @@ public class LanguageManager
     /// <summary>
     /// parse the language file; a missing one is logged
     /// </summary>
-    public void Pase()
+    public void Parse()
     {
         string path = Path.Combine(Application.streamingAssetsPath, "Language", language + ".json");
         if (!File.Exists(path))

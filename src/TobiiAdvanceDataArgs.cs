@@ -2,7 +2,7 @@ using System;
 using Tobii.StreamEngine;
 
 /// <summary>
-/// Advanced data of one tracker sample, raised as "TpbiiAdvanceData".
+/// Advanced data of one tracker sample, raised as "TobiiAdvanceData".
 /// </summary>
 public class TobiiAdvanceDataArgs : EventArgs
 {

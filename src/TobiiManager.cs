@@ -211,7 +211,7 @@ public class TobiiManager : MonoBehaviour {
         DOTween.logBehaviour = DG.Tweening.LogBehaviour.Verbose;
         instance = this;
         LanguageManager.GetInstance().GetLanguage();
-        LanguageManager.GetInstance().Pase();
+        LanguageManager.GetInstance().Parse();
 
         // Routes Stream Engine's own log lines into PiLog.
         tobii_custom_log_t log;
@@ -450,7 +450,7 @@ public class TobiiManager : MonoBehaviour {
 
     private void AdvanceDataCallback(ref tobii_wearable_advanced_data_t data, IntPtr user_data)
     {
-        EventManager.GetInstance().EventListener("TpbiiAdvanceData", instance, new TobiiAdvanceDataArgs() { data = data });
+        EventManager.GetInstance().EventListener("TobiiAdvanceData", instance, new TobiiAdvanceDataArgs() { data = data });
     }
 
     /// <summary>
