@@ -70,7 +70,7 @@ public class AutoTuneIPD : MonoBehaviour {
     private void OnEnable()
     {
         ProtoManager.Instance.AddDelegateToDic(ProtoSocket.getIpd, ShowIPD);
-        ProtoManager.Instance.AddDelegateToDic(ProtoSocket.setIpd, setIpd2);
+        ProtoManager.Instance.AddDelegateToDic(ProtoSocket.setIpd, setIpdReply);
         EventManager.GetInstance().AddListener("TobiiWearableSubscribe", TobiiWearableSubscribeData);
         EventManager.GetInstance().AddListener("ButtonEvent", ButtonClick);
         autoIpdComplete = false;
@@ -210,7 +210,7 @@ public class AutoTuneIPD : MonoBehaviour {
         RightTriangle.transform.localPosition = new Vector3(x + 10, -30, 0);
     }
 
-    private void setIpd2(Parameter parameter)
+    private void setIpdReply(Parameter parameter)
     {
 
     }

@@ -55,9 +55,8 @@ public class EyeTrackingCalibration : MonoBehaviour
 
     private void OnEnable()
     {
-        // Listens to wearable consumer data, not the foveated gaze event, though the handler is
-        // named for gaze.
-        EventManager.GetInstance().AddListener("TobiiWearableSubscribe", TobiiGazePoint);
+        // Listens to wearable consumer data, not the foveated gaze event.
+        EventManager.GetInstance().AddListener("TobiiWearableSubscribe", TobiiWearableSubscribeData);
         EventManager.GetInstance().AddListener("ButtonEvent", ButtonClick);
         // Rebuilt on each enable so every target can pulse again.
         canTween = new bool[eyePointList.Length];
@@ -68,9 +67,9 @@ public class EyeTrackingCalibration : MonoBehaviour
     }
 
     /// <summary>
-    /// gaze point
+    /// gaze point from the wearable data
     /// </summary>
-    public void TobiiGazePoint(object sender, System.EventArgs args)
+    public void TobiiWearableSubscribeData(object sender, System.EventArgs args)
     {
         // Raycasts and UI changes must run on the main thread, and the event arrives from the
         // tracker thread.
@@ -195,7 +194,7 @@ public class EyeTrackingCalibration : MonoBehaviour
 
     private void OnDisable()
     {
-        EventManager.GetInstance().RemoveListener("TobiiWearableSubscribe", TobiiGazePoint);
+        EventManager.GetInstance().RemoveListener("TobiiWearableSubscribe", TobiiWearableSubscribeData);
         EventManager.GetInstance().RemoveListener("ButtonEvent", ButtonClick);
     }
 }
