@@ -1,13 +1,10 @@
 using System.Collections.Generic;
 using UnityEngine;
-using UnityEngine.InputSystem;
 using Tobii.StreamEngine;
 using PimDeWitte.UnityMainThreadDispatcher;
 using System.Threading;
-using System.Linq;
 using System;
 using DG.Tweening;
-using UnityEngine.SceneManagement;
 using System.IO;
 
 /// <summary>

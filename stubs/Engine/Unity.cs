@@ -1,6 +1,5 @@
-// Stand-in for the Unity engine (UnityEngine, UnityEngine.UI, UnityEngine.InputSystem,
-// UnityEngine.SceneManagement): only what the scripts call, plus Engine, the host's frame loop that
-// the example drives.
+// Stand-in for the Unity engine (UnityEngine, UnityEngine.UI, UnityEngine.InputSystem): only what
+// the scripts call, plus Engine, the host's frame loop that the example drives.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -320,16 +319,6 @@ namespace UnityEngine.UI
     public class Text : Component
     {
         public string text;
-    }
-}
-
-namespace UnityEngine.SceneManagement
-{
-    /// <summary>
-    /// The scripts import this namespace but call nothing in it.
-    /// </summary>
-    public static class SceneManager
-    {
     }
 }
 
