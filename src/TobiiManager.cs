@@ -104,7 +104,7 @@ public class TobiiManager : MonoBehaviour {
             if (_device == IntPtr.Zero)
             {
                 _url = null;
-                List<string> urls = new List<string>();
+                List<string> urls;
                 error = Interop.tobii_enumerate_local_device_urls(_api, out urls);
                 if (error == tobii_error_t.TOBII_ERROR_NO_ERROR)
                 {
@@ -205,7 +205,7 @@ public class TobiiManager : MonoBehaviour {
     {
         // DOTween is set up before any panel can start tweens.
         DOTween.Init();
-        DOTween.logBehaviour = DG.Tweening.LogBehaviour.Verbose;
+        DOTween.logBehaviour = LogBehaviour.Verbose;
         instance = this;
         LanguageManager.GetInstance().GetLanguage();
         LanguageManager.GetInstance().Parse();
@@ -456,8 +456,7 @@ public class TobiiManager : MonoBehaviour {
     public void TobiiSetLensConfigurationExtended(float ipd)
     {
         ipd -= 3;
-        tobii_lens_configuration_t lensConfigurationExtended;
-        lensConfigurationExtended = new tobii_lens_configuration_t();
+        tobii_lens_configuration_t lensConfigurationExtended = new tobii_lens_configuration_t();
         lensConfigurationExtended.left_xyz = new TobiiVector3() { x = ipd / 2, y = 0, z = 0};
         lensConfigurationExtended.right_xyz = new TobiiVector3() { x = -ipd / 2, y = 0, z = 0 };
         // Skipped when the device reported the lens configuration as not writable.
